@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace TorreBex.Views
+{
+    public partial class UpdateNotificationWindow : Window
+    {
+        public UpdateNotificationWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
