@@ -62,7 +62,7 @@ namespace TorreBex.Services
                     AccessControlType.Allow));
                 info.SetAccessControl(security);
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is PlatformNotSupportedException)
             {
                 // Existing administrator-owned ACLs remain acceptable; the
                 // lock itself is still the safety boundary.

@@ -5,12 +5,18 @@ namespace TorreBex.Models
     /// <summary>Nguồn manifest đã cấu hình. Ở mode Cả hai folder thật giữ nguyên.</summary>
     public enum AddinSourceKind
     {
+        /// <summary>Manifest nằm trực tiếp trong thư mục Addins của một năm Revit.</summary>
+        AddinsFolder = 0,
         /// <summary>Bao gồm ProgramData, AppData và junction merge cũ.</summary>
         Merged = 1,
         /// <summary>Nằm dưới folder Addins của AppData.</summary>
         Personal = 2,
         /// <summary>Nằm dưới folder Addins của ProgramData.</summary>
-        AllUsers = 3
+        AllUsers = 3,
+        /// <summary>Manifest do một gói *.bundle trong ApplicationPlugins khai báo.</summary>
+        Bundle = 4,
+        /// <summary>Add-in đi kèm bản cài Revit (chỉ xem).</summary>
+        RevitProduct = 5
     }
 
     /// <summary>Mô tả add-in Revit cài cấu hình ngoài Setup GARVORO.</summary>

@@ -82,7 +82,7 @@ namespace TorreBex.Services
 
         internal static HttpRequestMessage CreateAuthorizedRequest(HttpMethod method, string path, string jwt)
         {
-            HttpRequestMessage request = new HttpRequestMessage(method, new Uri("https://api.example" + path));
+            HttpRequestMessage request = new HttpRequestMessage(method, new Uri(LicenseValidatorService.ServerUrl("https://api.example" + path)));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
             return request;
         }

@@ -11,7 +11,7 @@ namespace TorreBex.Services
 {
     public class LicenseValidatorService
     {
-        internal const string PortalBaseUrl = "https://portal.example";
+        internal static string PortalBaseUrl => ServerUrl("https://portal.example");
 
         internal static readonly HttpClient SharedClient = new HttpClient(new HttpClientHandler
         {
@@ -21,11 +21,24 @@ namespace TorreBex.Services
             Timeout = TimeSpan.FromSeconds(20)
         };
 
+        /// <summary>
+        /// GARVORO_SERVER_URL (ví dụ http://127.0.0.1:8765), khi được đặt, thay scheme và host
+        /// của mọi URL máy chủ GARVORO; path giữ nguyên.
+        /// </summary>
+        internal static string ServerUrl(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("GARVORO_SERVER_URL");
+            if (string.IsNullOrWhiteSpace(server))
+                return url;
+            return new Uri(server).GetLeftPart(UriPartial.Authority) +
+                url.Substring(new Uri(url).GetLeftPart(UriPartial.Authority).Length);
+        }
+
         public async Task<LicenseValidationResult> ValidateAsync(string licenseKey, CancellationToken ct = default)
         {
             try
             {
-                const string ValidateEndpoint = "https://portal.example/installer/validate";
+                string ValidateEndpoint = ServerUrl("https://portal.example/installer/validate");
 
                 var body = new
                 {

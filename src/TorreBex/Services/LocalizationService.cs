@@ -51,6 +51,10 @@ namespace TorreBex.Services
                 OnPropertyChanged(nameof(AccountSsoSignOutHint));
                 OnPropertyChanged(nameof(AccountDeviceCodeHint));
                 OnPropertyChanged(nameof(AccountSignInFailed));
+                OnPropertyChanged(nameof(ReleaseAdminLabel));
+                OnPropertyChanged(nameof(PromoteBtn));
+                OnPropertyChanged(nameof(RevokeBtn));
+                OnPropertyChanged(nameof(DiscardBtn));
                 OnPropertyChanged(nameof(DoneStatus));
                 OnPropertyChanged(nameof(ErrorStatus));
                 OnPropertyChanged(nameof(CopyrightSuffix));
@@ -104,6 +108,11 @@ namespace TorreBex.Services
         public string AccountSsoSignOutHint => _isVietnamese ? "Phiên Revit vẫn còn. Muốn thoát hẳn, hãy đăng xuất trong Revit." : "The Revit session remains active. Sign out in Revit to sign out completely.";
         public string AccountDeviceCodeHint => _isVietnamese ? "Mở trang xác nhận trên Lanterna, đối chiếu đúng mã dưới đây rồi bấm Xác nhận:" : "Open the confirmation page on Lanterna, check that it shows this code, then confirm:";
         public string AccountSignInFailed => _isVietnamese ? "Không thể đăng nhập. Hãy thử lại hoặc kiểm tra trình duyệt." : "Sign-in could not be completed. Retry or check your browser.";
+
+        public string ReleaseAdminLabel => _isVietnamese ? "Quản trị phát hành" : "Release admin";
+        public string PromoteBtn => _isVietnamese ? "Phát hành bản chờ" : "Promote pending";
+        public string RevokeBtn => _isVietnamese ? "Thu hồi bản đã chọn" : "Revoke selected";
+        public string DiscardBtn => _isVietnamese ? "Hủy bản chờ" : "Discard pending";
 
         public string DoneStatus => _isVietnamese ? "Xong" : "Done";
         public string ErrorStatus => _isVietnamese ? "Lỗi" : "Error";

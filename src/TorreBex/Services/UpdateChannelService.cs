@@ -59,24 +59,32 @@ namespace TorreBex.Services
 
         internal static string ManifestUrlFor(UpdateChannel channel)
         {
-            return channel == UpdateChannel.Beta ? BetaManifestUrl : StableManifestUrl;
+            return LicenseValidatorService.ServerUrl(channel == UpdateChannel.Beta ? BetaManifestUrl : StableManifestUrl);
         }
 
         // latest == stable. This slice adds beta without changing stable consumer URLs.
         internal static string PayloadUrlFor(UpdateChannel channel, string version)
         {
             RequireCanonicalVersion(version);
-            return channel == UpdateChannel.Beta
+            return LicenseValidatorService.ServerUrl(channel == UpdateChannel.Beta
                 ? "https://storage.googleapis.com/garvoro-releases/staging/v" + version + "/GarvoRo_Payload.zip"
-                : "https://storage.googleapis.com/garvoro-releases/latest/GarvoRo_Payload.zip";
+                : "https://storage.googleapis.com/garvoro-releases/latest/GarvoRo_Payload.zip");
         }
 
         internal static string InstallerUrlFor(UpdateChannel channel, string version)
         {
             RequireCanonicalVersion(version);
-            return channel == UpdateChannel.Beta
+            return LicenseValidatorService.ServerUrl(channel == UpdateChannel.Beta
                 ? "https://storage.googleapis.com/garvoro-releases/staging/v" + version + "/TorreBex.exe"
-                : "https://storage.googleapis.com/garvoro-releases/latest/TorreBex.exe";
+                : "https://storage.googleapis.com/garvoro-releases/latest/TorreBex.exe");
+        }
+
+        // An older approved version chosen in the wizard is read from its own staging folder.
+        internal static string StagedManifestUrlFor(string version)
+        {
+            RequireCanonicalVersion(version);
+            return LicenseValidatorService.ServerUrl(
+                "https://storage.googleapis.com/garvoro-releases/staging/v" + version + "/version.json");
         }
 
         private static void RequireCanonicalVersion(string version)

@@ -11,6 +11,9 @@ namespace TorreBex.Services
             "GarvoRo", "RevitAddin", "auth_token.json");
 
         public static bool TryRead(out string jwt, out DateTime expiresAt, out string email, out string displayName)
+            => TryRead(TokenFilePath, out jwt, out expiresAt, out email, out displayName);
+
+        internal static bool TryRead(string tokenFilePath, out string jwt, out DateTime expiresAt, out string email, out string displayName)
         {
             jwt = null;
             expiresAt = DateTime.MinValue;
@@ -19,12 +22,12 @@ namespace TorreBex.Services
 
             try
             {
-                if (!File.Exists(TokenFilePath))
+                if (!File.Exists(tokenFilePath))
                 {
                     return false;
                 }
 
-                string protectedText = File.ReadAllText(TokenFilePath);
+                string protectedText = File.ReadAllText(tokenFilePath);
                 string json;
                 if (!InstallerDpapi.TryUnprotect(protectedText, out json))
                 {
