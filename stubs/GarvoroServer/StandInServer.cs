@@ -165,11 +165,11 @@ namespace GarvoroServer
                 }
             }
 
-            string code64 = HttpUtility.HtmlEncode(userCode);
+            string shownCode = HttpUtility.HtmlEncode(userCode);
             string html = "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>GARVORO</title></head><body>" +
-                "<h1>GARVORO — xác nhận thiết bị / confirm device</h1><p><b>" + code64 + "</b></p>" +
+                "<h1>GARVORO — xác nhận thiết bị / confirm device</h1><p><b>" + shownCode + "</b></p>" +
                 (message != null ? "<p>" + HttpUtility.HtmlEncode(message) + "</p>" :
-                    "<form method=\"post\" action=\"/device\"><input type=\"hidden\" name=\"user_code\" value=\"" + code64 + "\">" +
+                    "<form method=\"post\" action=\"/device\"><input type=\"hidden\" name=\"user_code\" value=\"" + shownCode + "\">" +
                     "<label>E-mail <input name=\"email\" type=\"email\"></label> <label>Tên / Name <input name=\"name\"></label> " +
                     "<button type=\"submit\">Xác nhận / Confirm</button></form>") +
                 "</body></html>";
