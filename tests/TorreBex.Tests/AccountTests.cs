@@ -18,7 +18,6 @@ namespace TorreBex.Tests
         {
             _env = env;
             env.Reset();
-            new AccountService().SignOut();
         }
 
         private async Task<AccountService> SignInAsync(string email)
