@@ -133,6 +133,12 @@ namespace TorreBex.ViewModels
             if (!check.Passed)
                 Welcome.ErrorMessage = check.DiskSpaceStatus;
 
+            await LoadLatestVersionAsync();
+            await LoadReleaseOptionsAsync();
+        }
+
+        private async Task LoadLatestVersionAsync()
+        {
             try
             {
                 Welcome.LatestVersion = (await InstallerPayloadArchive.GetReleaseAsync(
@@ -142,7 +148,6 @@ namespace TorreBex.ViewModels
             {
                 Welcome.LatestVersion = string.Empty;
             }
-            await LoadReleaseOptionsAsync();
         }
 
         private async Task LoadReleaseOptionsAsync()
@@ -197,15 +202,7 @@ namespace TorreBex.ViewModels
                 : result.Message + (string.IsNullOrEmpty(result.CurrentPublicVersion)
                     ? string.Empty
                     : T(" (bản công khai hiện tại: v", " (current public version: v") + result.CurrentPublicVersion + ")");
-            try
-            {
-                Welcome.LatestVersion = (await InstallerPayloadArchive.GetReleaseAsync(
-                    UpdateChannel.Stable, null, CancellationToken.None)).Version;
-            }
-            catch
-            {
-                // The list below still reloads; the latest version stays as shown.
-            }
+            await LoadLatestVersionAsync();
             await LoadReleaseOptionsAsync();
         }
 
