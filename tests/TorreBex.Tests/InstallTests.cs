@@ -106,7 +106,8 @@ namespace TorreBex.Tests
             Assert.True(InstallerPayloadArchive.NeedsInstall(release, installed));
 
             new RegistrationService().SetInstalledVersion("1.1.0.0");
-            Assert.True(InstallerPayloadArchive.NeedsInstall(release, new RevitInstallInfo[0]));
+            Assert.True(InstallerPayloadArchive.NeedsInstall(release, installed));
+            Assert.False(InstallerPayloadArchive.NeedsInstall(release, new RevitInstallInfo[0]));
         }
 
         [Fact]

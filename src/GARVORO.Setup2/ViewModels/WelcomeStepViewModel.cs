@@ -215,6 +215,8 @@ namespace TorreBex.ViewModels
                 _isAlreadyInstalled = value;
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(CanBegin));
+                OnPropertyChanged(nameof(CanUninstall));
+                OnPropertyChanged(nameof(HasUpdate));
             }
         }
 

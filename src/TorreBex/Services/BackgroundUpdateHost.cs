@@ -29,6 +29,7 @@ namespace TorreBex.Services
         private readonly AddinManagerHost _addinManager;
         private VerifiedReleaseEnvelope _available;
         private UpdateChannel _availableChannel;
+        private UpdatePopupPresentation _waiting;
         private bool _busy;
 
         public BackgroundUpdateHost(bool openUpdateAgentRequested)
@@ -92,7 +93,12 @@ namespace TorreBex.Services
 
         private async Task CheckAsync(bool manual, bool asApplication)
         {
-            if (_busy) return;
+            if (_busy)
+            {
+                // A manual check during the wait for Revit brings the dismissed waiting notice back.
+                if (manual && _waiting != null) _popup.ShowAsApplication(_waiting);
+                return;
+            }
             _busy = true;
             var channel = UpdateChannelService.Current;
             try
@@ -110,6 +116,8 @@ namespace TorreBex.Services
                 }
                 else
                 {
+                    _available = null;
+                    _popup.Hide();
                     UpdateAgentLog.Write("CHECK | " + channel + " | UP TO DATE | v" + release.Version);
                     if (manual)
                         Show(Complete(release.Version, new LocalizedText("GARVORO đã là bản mới nhất", "GARVORO is up to date")), asApplication);
@@ -143,25 +151,30 @@ namespace TorreBex.Services
             var release = _available;
             try
             {
+                _waiting = new UpdatePopupPresentation
+                {
+                    State = UpdatePopupState.WaitingForRevit,
+                    Version = release.Version,
+                    Headline = new LocalizedText("Chờ Revit đóng", "Waiting for Revit to close"),
+                    Message = new LocalizedText(
+                        "Bản cập nhật sẽ được cài ngay khi mọi cửa sổ Revit đã đóng.",
+                        "The update is installed as soon as every Revit window has closed."),
+                    ShowRevitWarning = true,
+                    ShowActions = true,
+                    IsPrimaryActionEnabled = true,
+                    PrimaryAction = UpdatePopupPrimaryAction.CloseRevit,
+                    PrimaryActionText = new LocalizedText("Yêu cầu Revit đóng", "Ask Revit to close"),
+                    SecondaryActionText = new LocalizedText("Để sau", "Later")
+                };
                 while (IsRevitRunning())
                 {
-                    _popup.Show(new UpdatePopupPresentation
-                    {
-                        State = UpdatePopupState.WaitingForRevit,
-                        Version = release.Version,
-                        Headline = new LocalizedText("Chờ Revit đóng", "Waiting for Revit to close"),
-                        Message = new LocalizedText(
-                            "Bản cập nhật sẽ được cài ngay khi mọi cửa sổ Revit đã đóng.",
-                            "The update is installed as soon as every Revit window has closed."),
-                        ShowRevitWarning = true,
-                        ShowActions = true,
-                        IsPrimaryActionEnabled = true,
-                        PrimaryAction = UpdatePopupPrimaryAction.CloseRevit,
-                        PrimaryActionText = new LocalizedText("Yêu cầu Revit đóng", "Ask Revit to close"),
-                        SecondaryActionText = new LocalizedText("Để sau", "Later")
-                    });
+                    _popup.Show(_waiting);
                     await Task.Delay(RevitPollInterval);
                 }
+                _waiting = null;
+
+                // The stable files have fixed URLs: install what the channel publishes now, not what the check saw.
+                _available = release = await InstallerPayloadArchive.GetReleaseAsync(_availableChannel, null, CancellationToken.None);
 
                 var targets = new RevitDetectorService().DetectInstalledVersions().Where(i => i.IsAddinInstalled).ToList();
                 var progress = new Progress<(int Phase, string Year, double Progress)>(report => _popup.Show(Downloading(release, report.Progress * 100)));
@@ -187,6 +200,7 @@ namespace TorreBex.Services
             }
             finally
             {
+                _waiting = null;
                 _busy = false;
             }
         }

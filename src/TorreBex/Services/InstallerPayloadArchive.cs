@@ -62,7 +62,7 @@ namespace TorreBex.Services
         internal static bool NeedsInstall(VerifiedReleaseEnvelope release, IEnumerable<RevitInstallInfo> installed)
         {
             Version current, offered;
-            if (!Version.TryParse(new RegistrationService().GetInstalledVersion() ?? string.Empty, out current) ||
+            if (!installed.Any() || !Version.TryParse(new RegistrationService().GetInstalledVersion() ?? string.Empty, out current) ||
                 !Version.TryParse(release.Version, out offered))
                 return false;
             if (current < offered)

@@ -125,9 +125,7 @@ namespace TorreBex.ViewModels
             }
             Welcome.NotifyTargetsChanged();
 
-            var installed = new RegistrationService().GetInstalledVersion();
-            Welcome.InstalledVersion = installed ?? string.Empty;
-            Welcome.IsAlreadyInstalled = installed != null;
+            ReadInstalledVersion();
 
             var check = new VersionCheckerService().Check();
             if (!check.Passed)
@@ -135,6 +133,13 @@ namespace TorreBex.ViewModels
 
             await LoadLatestVersionAsync();
             await LoadReleaseOptionsAsync();
+        }
+
+        private void ReadInstalledVersion()
+        {
+            var installed = new RegistrationService().GetInstalledVersion();
+            Welcome.InstalledVersion = installed ?? string.Empty;
+            Welcome.IsAlreadyInstalled = installed != null;
         }
 
         private async Task LoadLatestVersionAsync()
@@ -306,9 +311,7 @@ namespace TorreBex.ViewModels
                     ? T("Mở lại Revit để nạp GARVORO.", "Restart Revit to load GARVORO.")
                     : T("Một số phiên bản Revit chưa được cài. Bấm Thử lại.", "Some Revit versions were not installed. Press Retry."));
 
-            var installed = new RegistrationService().GetInstalledVersion();
-            Welcome.InstalledVersion = installed ?? string.Empty;
-            Welcome.IsAlreadyInstalled = installed != null;
+            ReadInstalledVersion();
             CurrentStep = 2;
         }
 
@@ -347,8 +350,7 @@ namespace TorreBex.ViewModels
                 ? T("Gỡ cài đặt thành công", "Uninstall complete")
                 : T("Gỡ cài đặt thất bại", "Uninstall failed");
             Complete.BodyText = failure ?? T("GARVORO đã được gỡ khỏi máy này.", "GARVORO was removed from this computer.");
-            Welcome.InstalledVersion = string.Empty;
-            Welcome.IsAlreadyInstalled = new RegistrationService().GetInstalledVersion() != null;
+            ReadInstalledVersion();
             CurrentStep = 2;
         }
 

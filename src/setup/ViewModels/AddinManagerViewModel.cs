@@ -150,7 +150,7 @@ namespace TorreBex.ViewModels
             }
         }
 
-        public bool IsBusy { get => _isBusy; private set { if (Set(ref _isBusy, value)) RefreshCommands(); } }
+        public bool IsBusy { get => _isBusy; private set { if (Set(ref _isBusy, value)) RaiseState(); } }
         public bool IsConfirmation { get => _isConfirmation; private set { if (Set(ref _isConfirmation, value)) RaiseState(); } }
         public bool IsResult { get => _isResult; private set { if (Set(ref _isResult, value)) RaiseState(); } }
         public bool IsRevitRunning { get => _isRevitRunning; private set { if (Set(ref _isRevitRunning, value)) RaiseState(); } }
@@ -601,6 +601,7 @@ namespace TorreBex.ViewModels
             OnPropertyChanged(nameof(SelectedCount));
             OnPropertyChanged(nameof(SelectedText));
             OnPropertyChanged(nameof(PrimaryActionText));
+            OnPropertyChanged(nameof(ConfirmationBody));
             RefreshYearColumns();
             RefreshCommands();
         }
