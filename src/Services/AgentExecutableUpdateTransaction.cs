@@ -795,9 +795,15 @@ internal static class AgentExecutableUpdateTransaction
             {
                 VerifyExactExecutableOrThrow(backupPath, previousHash!,
                     enforceTrustedDirectory);
-                DeleteInternalFileStrict(backupPath, enforceTrustedDirectory);
             }
-            DeleteInternalFileStrict(journalPath, enforceTrustedDirectory);
+            // A running agent still maps the superseded image; its rollback
+            // copy and journal then stay until the watchdog restarts it.
+            if (TryDeleteInternalFileForCleanup(backupPath,
+                    enforceTrustedDirectory))
+            {
+                TryDeleteInternalFileForCleanup(journalPath,
+                    enforceTrustedDirectory);
+            }
         }
         catch (Exception original)
         {

@@ -94,6 +94,29 @@ namespace TorreBex.Tests
         }
 
         [Fact]
+        public async Task ManifestOrFolderSharedWithAnEarlierEntryIsNotAFailure()
+        {
+            var root = TestEnvironment.CommonData("Autodesk", "ApplicationPlugins", "Shared.bundle");
+            Manifest(Path.Combine(root, "Contents"), "Shared.addin", "Shared.dll", "Shared");
+            File.WriteAllText(Path.Combine(root, "PackageContents.xml"),
+                "<ApplicationPackage><Components><RuntimeRequirements Platform=\"Revit\" SeriesMin=\"R2024\" SeriesMax=\"R2025\" />" +
+                "<ComponentEntry ModuleName=\"./Contents/Shared.addin\" /></Components></ApplicationPackage>");
+            var folder = AssemblyFolder(Path.Combine(MachineAddins("2024"), "Acme"));
+            var first = Manifest(MachineAddins("2024"), "Acme.addin", "Acme/Tool.dll");
+            var second = Manifest(MachineAddins("2024"), "AcmeExtra.addin", "Acme/Extra.dll", "Acme Extra");
+            var manager = new AddinManagerService();
+            var scan = new AddinScannerService().Scan(false);
+
+            var disabled = await manager.DisableAsync(scan.Where(a => a.Source == AddinSourceKind.Bundle), null, CancellationToken.None);
+            var removed = await manager.UninstallAsync(scan.Where(a => a.Source != AddinSourceKind.Bundle), false, null, CancellationToken.None);
+
+            Assert.All(disabled.Concat(removed), r => Assert.True(r.Ok, r.MessageEn));
+            Assert.Equal(2, disabled.Count);
+            Assert.True(File.Exists(Path.Combine(root, "Contents", "Shared.addin.zfoff")));
+            Assert.False(Directory.Exists(folder) || File.Exists(first) || File.Exists(second));
+        }
+
+        [Fact]
         public async Task UninstallBacksUpFirstAndKeepsFoldersOutsideAddins()
         {
             var folder = AssemblyFolder(Path.Combine(MachineAddins("2024"), "Acme"));

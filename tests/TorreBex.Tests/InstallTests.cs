@@ -37,7 +37,8 @@ namespace TorreBex.Tests
         [Fact]
         public async Task InstallsTheLatestReleaseIntoEachRevitYear()
         {
-            _env.PublishRelease("latest", "1.2.0.0", new[] { "2024", "2025" });
+            _env.PublishRelease("latest", "1.2.0.0", new[] { "2024", "2025" },
+                zip => TestEnvironment.AddEntry(zip, "2024/Resources/empty.txt", string.Empty));
 
             var results = await InstallLatestAsync();
 

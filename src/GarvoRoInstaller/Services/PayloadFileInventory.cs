@@ -116,7 +116,7 @@ namespace TorreBex.Services
                         item.RelativePath + ".");
 
                 FileInfo info = new FileInfo(path);
-                if (info.Length <= 0)
+                if (info.Length <= 0 && item.Size > 0)
                     throw new InvalidDataException(
                         "The Revit " + year + " payload file " + item.RelativePath +
                         " is empty.");

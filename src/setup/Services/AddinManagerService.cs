@@ -80,6 +80,13 @@ namespace TorreBex.Services
                     }
                     target=source+".zfoff";
                 }
+                if(!File.Exists(source)&&File.Exists(target))
+                {
+                    // A manifest shared by several Revit years was renamed by an earlier selected entry.
+                    item.ManifestPath=target;
+                    item.IsDisabled=!enable;
+                    return Success(item,enable?"Đã bật lại.":"Đã tạm tắt.",enable?"Enabled.":"Disabled.");
+                }
                 if(File.Exists(target))
                 {
                     return Failure(item,"Tệp đích đã tồn tại; không ghi đè.","The destination already exists; it was not overwritten.");
@@ -283,6 +290,8 @@ namespace TorreBex.Services
 
                 foreach(var assemblyFolder in item.AssemblyFolders)
                 {
+                    // A folder shared with an earlier selected entry is already gone.
+                    if(!Directory.Exists(assemblyFolder))continue;
                     if(!AddinScannerService.IsSafeAssemblyFolder(item.ManifestPath,item.RevitYear,assemblyFolder))
                     {
                         return Failure(item,
