@@ -40,8 +40,8 @@ namespace TorreBex
 
                     try
                     {
-                        using var viewModel = new BackgroundUpdateHost(openUpdateAgentRequested);
-                        viewModel.Run();
+                        using var agent = new BackgroundUpdateHost(openUpdateAgentRequested);
+                        agent.Run();
                     }
                     finally
                     {

@@ -15,9 +15,9 @@ namespace TorreBex.Services
         private readonly object _logGate = new object();
         public AddinManagerService()
         {
-            var roots=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            LogPath=Path.Combine(roots,"GarvoRo","addin-manager.log");
-            BackupFolder=Path.Combine(roots,"GarvoRo","AddinBackup");
+            var localAppData=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            LogPath=Path.Combine(localAppData,"GarvoRo","addin-manager.log");
+            BackupFolder=Path.Combine(localAppData,"GarvoRo","AddinBackup");
         }
 
         public string LogPath { get; }

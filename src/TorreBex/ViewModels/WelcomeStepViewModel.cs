@@ -101,7 +101,7 @@ namespace TorreBex.ViewModels
             SetAccountSignInFailed(false);
             try
             {
-                var session = await _accountService.BeginSignInAsync(default(System.Threading.CancellationToken));
+                var session = await _accountService.BeginSignInAsync();
                 if (session == null)
                 {
                     SetAccountSignInFailed(true);
@@ -110,9 +110,9 @@ namespace TorreBex.ViewModels
                 PendingUserCode = session.UserCode;
                 _pendingVerificationUri = session.VerificationUri;
                 OpenVerificationPage();
-                var state = await _accountService.CompleteSignInAsync(session, default(System.Threading.CancellationToken));
+                var signedIn = await _accountService.CompleteSignInAsync(session);
                 RefreshAccount();
-                if (!state || !IsSignedIn)
+                if (!signedIn || !IsSignedIn)
                     SetAccountSignInFailed(true);
             }
             finally
@@ -189,9 +189,7 @@ namespace TorreBex.ViewModels
             OnPropertyChanged(nameof(IsRevitAddInAccount));
             OnPropertyChanged(nameof(IsInstallerAccount));
             CommandManager.InvalidateRequerySuggested();
-            var changed = AccountChanged;
-            if (changed != null)
-                changed(this, EventArgs.Empty);
+            AccountChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public string ErrorMessage

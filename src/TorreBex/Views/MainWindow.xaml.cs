@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using TorreBex.ViewModels;
 
 namespace TorreBex.Views
 {
@@ -22,15 +23,15 @@ namespace TorreBex.Views
         {
             try
             {
-                var workH = SystemParameters.WorkArea.Height;
-                MaxHeight = workH;
-                if (Height > workH)
-                    Height = workH;
+                var workAreaHeight = SystemParameters.WorkArea.Height;
+                MaxHeight = workAreaHeight;
+                if (Height > workAreaHeight)
+                    Height = workAreaHeight;
             }
             catch { }
         }
 
-        protected override void OnSourceInitialized(System.EventArgs e)
+        protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
             ApplyRoundedRegion();
@@ -39,12 +40,12 @@ namespace TorreBex.Views
         // P/Invoke: creates a rounded-corner window region so the window itself has rounded corners.
 
         [DllImport("gdi32.dll")]
-        private static extern System.IntPtr CreateRoundRectRgn(
+        private static extern IntPtr CreateRoundRectRgn(
             int x1, int y1, int x2, int y2, int cx, int cy);
 
         [DllImport("user32.dll")]
         private static extern int SetWindowRgn(
-            System.IntPtr hWnd, System.IntPtr hRgn, bool bRedraw);
+            IntPtr hWnd, IntPtr hRgn, bool bRedraw);
 
         private void ApplyRoundedRegion()
         {
@@ -54,12 +55,12 @@ namespace TorreBex.Views
                 var compositionTarget = PresentationSource.FromVisual(this)?.CompositionTarget;
 
                 double dpi = compositionTarget?.TransformToDevice.M11 ?? 1.0;
-                int pw = (int)(ActualWidth * dpi);
-                int ph = (int)(ActualHeight * dpi);
-                int cr = (int)(4 * dpi); // 4px corner radius
+                int pixelWidth = (int)(ActualWidth * dpi);
+                int pixelHeight = (int)(ActualHeight * dpi);
+                int cornerRadius = (int)(4 * dpi); // 4px corner radius
 
-                IntPtr rgn = CreateRoundRectRgn(0, 0, pw + 1, ph + 1, cr, cr);
-                SetWindowRgn(hWnd, rgn, true);
+                IntPtr region = CreateRoundRectRgn(0, 0, pixelWidth + 1, pixelHeight + 1, cornerRadius, cornerRadius);
+                SetWindowRgn(hWnd, region, true);
             }
             catch { }
         }
@@ -86,25 +87,25 @@ namespace TorreBex.Views
 
         private void SetLanguage(bool isVietnamese)
         {
-            if (DataContext is TorreBex.ViewModels.MainViewModel vm)
+            if (DataContext is MainViewModel vm)
             {
                 vm.Lang.IsVietnamese = isVietnamese;
 
-                var btnBgIsVietnamese = (Brush)FindResource("ZF.Brush.Primary");
-                var btnBgIsEnglish = (Brush)FindResource("ZF.Brush.Text.Inverse");
-                var btnInactive = (Brush)FindResource("ZF.Brush.Installer.TextMuted");
-                var transparent = System.Windows.Media.Brushes.Transparent;
+                var activeText = (Brush)FindResource("ZF.Brush.Primary");
+                var activeBackground = (Brush)FindResource("ZF.Brush.Text.Inverse");
+                var inactiveText = (Brush)FindResource("ZF.Brush.Installer.TextMuted");
+                var transparent = Brushes.Transparent;
 
                 if (BtnEN.Template.FindName("BtnENBg", BtnEN) is Border btnENBg &&
                     BtnEN.Template.FindName("BtnENTxt", BtnEN) is TextBlock btnENTxt &&
                     BtnVI.Template.FindName("BtnVIBg", BtnVI) is Border btnVIBg &&
                     BtnVI.Template.FindName("BtnVITxt", BtnVI) is TextBlock btnVITxt)
                 {
-                    btnENBg.Background = isVietnamese ? transparent : btnBgIsEnglish;
-                    btnENTxt.Foreground = isVietnamese ? btnInactive : btnBgIsVietnamese;
+                    btnENBg.Background = isVietnamese ? transparent : activeBackground;
+                    btnENTxt.Foreground = isVietnamese ? inactiveText : activeText;
 
-                    btnVIBg.Background = isVietnamese ? btnBgIsEnglish : transparent;
-                    btnVITxt.Foreground = isVietnamese ? btnBgIsVietnamese : btnInactive;
+                    btnVIBg.Background = isVietnamese ? activeBackground : transparent;
+                    btnVITxt.Foreground = isVietnamese ? activeText : inactiveText;
                 }
             }
         }
