@@ -12,11 +12,10 @@ namespace TorreBex.Services
 {
     /// <summary>
     /// Dịch vụ gỡ cài đặt — dọn dẹp plugin và cấu hình.
-    /// Tham chiếu: UNINSTALLER_SPEC.md Phase 6.4
     /// </summary>
     public class UninstallerService
     {
-        private const string RegistryKey = @"SOFTWARE\GARVORO\RevitAddin";
+        private const string RegistryPath = @"SOFTWARE\GARVORO\RevitAddin";
         private const string RegistryParent = @"SOFTWARE\GARVORO";
         private static readonly string[] SupportedYears =
             { "2019", "2020", "2021", "2022", "2023", "2024", "2025", "2026", "2027" };
@@ -78,7 +77,7 @@ namespace TorreBex.Services
         {
             try
             {
-                Registry.LocalMachine.DeleteSubKeyTree(RegistryKey, false);
+                Registry.LocalMachine.DeleteSubKeyTree(RegistryPath, false);
             }
             catch
             {
@@ -132,9 +131,7 @@ namespace TorreBex.Services
             }
 
             // Legacy folder directly under %AppData%\Autodesk\Revit\Addins\.
-            var roamingRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Autodesk", "Revit", "Addins");
-            SafeDirectoryDelete.TryDelete(Path.Combine(roamingRoot, "GarvoroMCP"));
+            SafeDirectoryDelete.TryDelete(Path.Combine(roaming, "GarvoroMCP"));
         }
 
         private static void DeleteDllFolders(IProgress<(string TaskName, string Detail, double Progress)> progress,

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace TorreBex.Services
 {
-    /// <summary>Per-machine update channel for this permanent beta-test/stable-cutover slice.</summary>
+    /// <summary>Per-machine update channel: stable (latest/) or beta (staging/).</summary>
     internal static class UpdateChannelService
     {
         private const string RegistryPath = @"SOFTWARE\GARVORO\RevitAddin";
@@ -37,7 +37,7 @@ namespace TorreBex.Services
         internal static bool TrySet(UpdateChannel channel)
         {
             if (channel != UpdateChannel.Stable && channel != UpdateChannel.Beta) return false;
-            var value = channel == UpdateChannel.Beta ? "beta" : "stable";
+            var value = ToRegistryValue(channel);
             var previous = Current;
             try
             {
@@ -62,7 +62,7 @@ namespace TorreBex.Services
             return LicenseValidatorService.ServerUrl(channel == UpdateChannel.Beta ? BetaManifestUrl : StableManifestUrl);
         }
 
-        // latest == stable. This slice adds beta without changing stable consumer URLs.
+        // latest == stable; a beta version's files lie under staging/v{version}/.
         internal static string PayloadUrlFor(UpdateChannel channel, string version)
         {
             RequireCanonicalVersion(version);

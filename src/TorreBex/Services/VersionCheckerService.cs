@@ -6,7 +6,6 @@ namespace TorreBex.Services
 {
     /// <summary>
     /// Dịch vụ kiểm tra phiên bản Revit và điều kiện cần thiết.
-    /// Tham chiếu: INSTALLER_SPEC.md Mục 4 (Screen 2 — Kiểm tra Phiên bản)
     /// </summary>
     public class VersionCheckerService
     {
