@@ -254,7 +254,7 @@ namespace TorreBex.Services
                     ? X509RevocationMode.Online
                     : X509RevocationMode.Offline;
                 chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(15);
-                chain.ChainPolicy.ApplicationPolicy.Add(new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.3"));
+                chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.3"));
                 foreach (var intermediate in intermediates ?? Enumerable.Empty<X509Certificate2>())
                 {
                     if (intermediate != null)

@@ -110,7 +110,7 @@ namespace TorreBex.Services
         {
             try
             {
-                RunSchtasks("/Delete /TN \"GarvoRo Revit Add-in Updater\" /F");
+                RunSchtasks("/Delete /TN \"" + ScheduledTaskName + "\" /F");
             }
             catch
             {
@@ -118,7 +118,7 @@ namespace TorreBex.Services
 
             try
             {
-                RunSchtasks("/Delete /TN \"GarvoRo Revit Add-in Updater Watchdog\" /F");
+                RunSchtasks("/Delete /TN \"" + WatchdogTaskName + "\" /F");
             }
             catch
             {
@@ -167,7 +167,7 @@ namespace TorreBex.Services
         {
             string command = "\\\"" + AgentPath + "\\\" " + BackgroundUpdateArgument;
             RunSchtasks(
-                "/Create /TN \"GarvoRo Revit Add-in Updater\" " +
+                "/Create /TN \"" + ScheduledTaskName + "\" " +
                 "/TR \"" + command + "\" /SC ONLOGON /RL HIGHEST /IT " +
                 "/DELAY 0000:30 /F");
             EnsureWatchdogTaskRegistered();
@@ -177,7 +177,7 @@ namespace TorreBex.Services
         {
             string watchdogCommand = "\\\"" + AgentPath + "\\\" " + WatchdogArgument;
             RunSchtasks(
-                "/Create /TN \"GarvoRo Revit Add-in Updater Watchdog\" " +
+                "/Create /TN \"" + WatchdogTaskName + "\" " +
                 "/TR \"" + watchdogCommand + "\" /SC MINUTE /MO 15 " +
                 "/RL HIGHEST /IT /F");
         }

@@ -54,7 +54,7 @@ namespace TorreBex.Services
                 _window.UpdateLayout();
                 if (_isApplicationWindow) CenterInWorkArea();
                 else PositionInWorkArea();
-            }), System.Array.Empty<object>());
+            }), Array.Empty<object>());
         }
 
         public void ShowAsApplication(UpdatePopupPresentation presentation)
@@ -74,7 +74,7 @@ namespace TorreBex.Services
                 _window.UpdateLayout();
                 PositionInWorkArea();
                 _window.Activate();
-            }), System.Array.Empty<object>());
+            }), Array.Empty<object>());
         }
 
         public void Hide()
@@ -84,7 +84,7 @@ namespace TorreBex.Services
             {
                 // A running installer owns its window; do not hide it under the user.
                 if (!_isApplicationWindow) _window?.Hide();
-            }), System.Array.Empty<object>());
+            }), Array.Empty<object>());
         }
 
         private void StartUiThread()
@@ -195,7 +195,7 @@ namespace TorreBex.Services
                 _closing = true;
                 _window?.Close();
                 _dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
-            }), System.Array.Empty<object>());
+            }), Array.Empty<object>());
         }
     }
 }

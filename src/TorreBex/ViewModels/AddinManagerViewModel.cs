@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Data;
@@ -53,22 +52,22 @@ namespace TorreBex.ViewModels
             _scanner = new AddinScannerService();
             _manager = new AddinManagerService();
             _close = close;
-            Rows = new System.Collections.ObjectModel.ObservableCollection<AddinRowViewModel>();
-            Results = new System.Collections.ObjectModel.ObservableCollection<AddinRowViewModel>();
-            YearFilters = new System.Collections.ObjectModel.ObservableCollection<YearFilterOption>();
-            MatrixRows = new System.Collections.ObjectModel.ObservableCollection<AddinMatrixRowViewModel>();
-            YearColumns = new System.Collections.ObjectModel.ObservableCollection<YearColumnViewModel>();
-            MatrixView = System.Windows.Data.CollectionViewSource.GetDefaultView(MatrixRows);
+            Rows = new ObservableCollection<AddinRowViewModel>();
+            Results = new ObservableCollection<AddinRowViewModel>();
+            YearFilters = new ObservableCollection<YearFilterOption>();
+            MatrixRows = new ObservableCollection<AddinMatrixRowViewModel>();
+            YearColumns = new ObservableCollection<YearColumnViewModel>();
+            MatrixView = CollectionViewSource.GetDefaultView(MatrixRows);
             MatrixView.Filter = FilterMatrixRow;
-            AddinsView = System.Windows.Data.CollectionViewSource.GetDefaultView(Rows);
+            AddinsView = CollectionViewSource.GetDefaultView(Rows);
             AddinsView.Filter = FilterRow;
-            AddinsView.GroupDescriptions.Add(new System.Windows.Data.PropertyGroupDescription("RevitYear"));
-            AddinsView.SortDescriptions.Add(new System.ComponentModel.SortDescription(
+            AddinsView.GroupDescriptions.Add(new PropertyGroupDescription("RevitYear"));
+            AddinsView.SortDescriptions.Add(new SortDescription(
                 "RevitYear",
-                System.ComponentModel.ListSortDirection.Descending));
-            AddinsView.SortDescriptions.Add(new System.ComponentModel.SortDescription(
+                ListSortDirection.Descending));
+            AddinsView.SortDescriptions.Add(new SortDescription(
                 "DisplayName",
-                System.ComponentModel.ListSortDirection.Ascending));
+                ListSortDirection.Ascending));
 
             ToggleLanguageCommand = new RelayCommand(_ => IsEnglish = !IsEnglish);
             ToggleRemoveModeCommand = new RelayCommand(_ => ToggleRemoveMode(), _ => !IsBusy);
@@ -636,11 +635,10 @@ namespace TorreBex.ViewModels
             try
             {
                 if (string.IsNullOrWhiteSpace(path)) return;
-                char quote = Convert.ToChar(34);
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = selectFile ? "explorer.exe" : path,
-                    Arguments = selectFile ? "/select," + quote + path + quote : string.Empty,
+                    Arguments = selectFile ? "/select,\"" + path + "\"" : string.Empty,
                     UseShellExecute = true
                 });
             }
