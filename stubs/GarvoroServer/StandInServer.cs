@@ -38,6 +38,8 @@ namespace GarvoroServer
         public TimeSpan DeviceCodeLifetime { get; set; } = TimeSpan.FromMinutes(10);
         public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(12);
         public int PollIntervalSeconds { get; set; } = 5;
+        /// <summary>A slow connection: the next token request gets no answer for this long, then is dropped.</summary>
+        public TimeSpan StallNextTokenRequest { get; set; }
 
         private string ReleasesFile => Path.Combine(_root, "releases.json");
         private string StoreRoot => Path.Combine(_root, "garvoro-releases");
@@ -179,6 +181,18 @@ namespace GarvoroServer
         private void IssueToken(HttpListenerContext context)
         {
             string deviceCode = GetString(ReadJson(context), "device_code");
+            TimeSpan stall;
+            lock (_gate)
+            {
+                stall = StallNextTokenRequest;
+                StallNextTokenRequest = TimeSpan.Zero;
+            }
+            if (stall > TimeSpan.Zero)
+            {
+                Thread.Sleep(stall);
+                context.Response.Abort();
+                return;
+            }
             Dictionary<string, object> answer;
             lock (_gate)
             {

@@ -55,6 +55,14 @@ namespace TorreBex.Tests
         }
 
         [Fact]
+        public async Task TokenRequestThatTimesOutIsAskedAgain()
+        {
+            _env.Server.StallNextTokenRequest = LicenseValidatorService.SharedClient.Timeout + TimeSpan.FromSeconds(1);
+
+            Assert.True((await SignInAsync("slow@garvoro.test")).Current.IsSignedIn);
+        }
+
+        [Fact]
         public async Task UnconfirmedCodeThatExpiresFails()
         {
             _env.Server.DeviceCodeLifetime = TimeSpan.FromSeconds(2);

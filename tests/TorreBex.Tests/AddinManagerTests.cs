@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -5,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TorreBex.Models;
 using TorreBex.Services;
+using TorreBex.ViewModels;
 using Xunit;
 
 namespace TorreBex.Tests
@@ -136,6 +139,40 @@ namespace TorreBex.Tests
             Assert.False(Directory.Exists(folder) || File.Exists(acmeManifest) || File.Exists(externalManifest));
             Assert.True(File.Exists(Path.Combine(external, "Tool.dll")));
             Assert.StartsWith("Registration removed", results[1].MessageEn);
+        }
+
+        [Fact]
+        public async Task UninstallThatMeetsAFolderNowALinkRemovesNothing()
+        {
+            var first = AssemblyFolder(Path.Combine(MachineAddins("2024"), "Acme"));
+            var second = AssemblyFolder(Path.Combine(MachineAddins("2024"), "AcmeExtra"));
+            var manifest = Path.Combine(MachineAddins("2024"), "Acme.addin");
+            File.WriteAllText(manifest, "<RevitAddIns><AddIn Type=\"Application\"><Name>Acme</Name><Assembly>Acme/Tool.dll</Assembly></AddIn>" +
+                "<AddIn Type=\"Command\"><Name>Acme</Name><Assembly>AcmeExtra/Extra.dll</Assembly></AddIn></RevitAddIns>");
+            var addin = Find("Acme.addin");
+            Assert.Equal(new[] { first, second }, addin.AssemblyFolders);
+            Directory.Delete(second, true);
+            Process.Start("ln", "-s \"" + AssemblyFolder(Path.Combine(_env.Home, "Elsewhere")) + "\" \"" + second + "\"").WaitForExit();
+
+            var result = (await new AddinManagerService().UninstallAsync(new[] { addin }, false, null, CancellationToken.None)).Single();
+
+            Assert.False(result.Ok);
+            Assert.True(Directory.Exists(first) && File.Exists(manifest));
+        }
+
+        [Fact]
+        public void LanguageSwitchNotifiesThePathTooltip()
+        {
+            Manifest(MachineAddins("2024"), "Acme.addin", "Acme/Tool.dll");
+            var row = new AddinRowViewModel(Find("Acme.addin"), false);
+            var matrix = new AddinMatrixRowViewModel(new[] { row }, new[] { "2024" }, false);
+            var notified = new List<string>();
+            matrix.PropertyChanged += (_, e) => notified.Add(e.PropertyName);
+
+            row.ApplyLanguage(true);
+            matrix.ApplyLanguage(true);
+
+            Assert.Contains(nameof(matrix.PathTooltip), notified);
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace TorreBex.Tests
             var envelope = PayloadReleaseEnvelopePolicy.ParseAndVerifyOrThrow(manifest);
             Assert.Equal("1.2.3.4", envelope.Version);
             Assert.True(envelope.IsLegacyDebugEnvelope);
+            Assert.Equal("1.2.3.4", PayloadReleaseEnvelopePolicy.ParseAndVerifyOrThrow("\uFEFF" + manifest).Version);
 
             var elsewhere = manifest.Replace(
                 _env.Server.BaseUrl + "/garvoro-releases/latest/GarvoRo_Payload.zip",

@@ -288,16 +288,17 @@ namespace TorreBex.Services
                     };
                 }
 
+                if(item.AssemblyFolders.Any(assemblyFolder=>Directory.Exists(assemblyFolder)
+                    &&!AddinScannerService.IsSafeAssemblyFolder(item.ManifestPath,item.RevitYear,assemblyFolder)))
+                {
+                    return Failure(item,
+                        "Đã bỏ qua thư mục không còn nằm trong biên an toàn.",
+                        "A folder outside the current safety boundary was skipped.");
+                }
                 foreach(var assemblyFolder in item.AssemblyFolders)
                 {
                     // A folder shared with an earlier selected entry is already gone.
                     if(!Directory.Exists(assemblyFolder))continue;
-                    if(!AddinScannerService.IsSafeAssemblyFolder(item.ManifestPath,item.RevitYear,assemblyFolder))
-                    {
-                        return Failure(item,
-                            "Đã bỏ qua thư mục không còn nằm trong biên an toàn.",
-                            "A folder outside the current safety boundary was skipped.");
-                    }
                     freed+=DirectorySizeBestEffort(assemblyFolder);
                     DeleteDirectory(assemblyFolder);
                 }

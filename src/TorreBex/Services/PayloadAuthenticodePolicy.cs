@@ -226,7 +226,8 @@ namespace TorreBex.Services
             string signerThumbprint;
             try
             {
-                using (var embeddedSigner = new X509Certificate2(X509Certificate.CreateFromSignedFile(signedFilePath)))
+                using (var signedFileCertificate = X509Certificate.CreateFromSignedFile(signedFilePath))
+                using (var embeddedSigner = new X509Certificate2(signedFileCertificate))
                 {
                     signerThumbprint = NormalizeThumbprint(embeddedSigner.Thumbprint);
                 }

@@ -72,7 +72,7 @@ namespace TorreBex.Services
                 wire.envelope_schema_version == 0))
             {
                 if (PayloadAuthenticodePolicy.IsLegacyHashOnlyCompatibilityMode)
-                    return ParseLegacyManifest(envelopeJson);
+                    return ParseLegacyManifest(envelopeJson.TrimStart('\uFEFF'));
                 throw new InvalidDataException("A signed GARVORO release envelope is required.");
             }
 

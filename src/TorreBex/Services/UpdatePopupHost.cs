@@ -72,7 +72,7 @@ namespace TorreBex.Services
                 _window.Topmost = false;
                 if (!_window.IsVisible) _window.Show();
                 _window.UpdateLayout();
-                PositionInWorkArea();
+                CenterInWorkArea();
                 _window.Activate();
             }), Array.Empty<object>());
         }

@@ -196,6 +196,7 @@ namespace TorreBex.ViewModels
             SourceTag = Rows[0].SourceTag;
             OnPropertyChanged(nameof(StatusText));
             OnPropertyChanged(nameof(SourceTag));
+            OnPropertyChanged(nameof(PathTooltip));
         }
 
         public void RefreshState()
